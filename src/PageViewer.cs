@@ -668,7 +668,7 @@ namespace Pidief
             {
                 // Flip layout has only one spread on the canvas, so there is no vertical position
                 // to restore; it is re-centred horizontally instead.
-                if (_layout == ViewLayout.Columns) _sv.ScrollToVerticalOffset(Math.Max(0, _sTop[fs] + frac));
+                if (_layout == ViewLayout.Continuous) _sv.ScrollToVerticalOffset(Math.Max(0, _sTop[fs] + frac));
             }
             finally { _layingOut = false; }
             if (_layout == ViewLayout.Flip) CenterHorizontally(_curSpread);
@@ -992,7 +992,7 @@ namespace Pidief
             int s = FindSpread(pt.Y);
             // A point in the gap below a spread goes to the next spread when it is closer to that
             // spread's top.
-            if (_layout == ViewLayout.Columns && s < _spreads.Count - 1
+            if (_layout == ViewLayout.Continuous && s < _spreads.Count - 1
                 && pt.Y > _sTop[s] + _sH[s] && pt.Y - (_sTop[s] + _sH[s]) > _sTop[s + 1] - pt.Y) s++;
             int best = _spreads[s][0];
             double bestD = double.MaxValue;

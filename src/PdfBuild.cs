@@ -39,14 +39,14 @@ namespace Pidief
                     while (i < pages.Count)
                     {
                         OutPage it = pages[i];
-                        if (it.What == OutPage.Kind.Page)
+                        if (it.What == OutPage.Kind.Copy)
                         {
                             // 연속한 원본 쪽은 한 번에 가져옵니다(회전이 있으면 가져온 뒤 바꿈).
                             int run = i;
                             // A run stops at the first entry of another kind or another source
                             // document, since one import call takes pages from a single document
                             // only.
-                            while (run < pages.Count && pages[run].What == OutPage.Kind.Page
+                            while (run < pages.Count && pages[run].What == OutPage.Kind.Copy
                                                      && ReferenceEquals(pages[run].Doc, it.Doc)) run++;
                             AddCopies(dest, Handle(it.Doc), pages, i, run - i);
                             i = run;
