@@ -204,6 +204,7 @@ namespace Pidief
                 IntPtr page = Pdfium.FPDF_LoadPage(doc.Handle, m.Page);
                 if (page == IntPtr.Zero) return false;
                 IntPtr a = IntPtr.Zero;
+                bool added = false;
                 try
                 {
                     a = Pdfium.FPDFPage_CreateAnnot(page, m.Subtype);
@@ -227,7 +228,7 @@ namespace Pidief
                         // computed below is skipped.
                         if (!AddMemoImage(doc, page, a, m, px, pw, ph)) return false;
                         doc.MarkChanged();
-                        return true;
+                        return added = true;
                     }
                     if (m.Subtype == Pdfium.FPDF_ANNOT_INK)
                     {
@@ -259,18 +260,20 @@ namespace Pidief
                             maxY = Math.Max(maxY, Math.Max(q.Y1, q.Y2)); minY = Math.Min(minY, Math.Min(q.Y3, q.Y4));
                         }
                     }
-                    // No points or quads leave min above max; false is returned, but the
-                    // annotation created above has already been added to the page.
+                    // No points or quads leave min above max; false is returned, and finally takes
+                    // the annotation created above off the page again.
                     if (minX > maxX) return false;
                     var rect = new Pdfium.FS_RECTF { Left = minX, Top = maxY, Right = maxX, Bottom = minY };
                     Pdfium.FPDFAnnot_SetRect(a, ref rect);
                     doc.MarkChanged();
-                    return true;
+                    return added = true;
                 }
                 finally
                 {
                     // The annotation handle must be closed before its page is closed.
                     if (a != IntPtr.Zero) Pdfium.FPDFPage_CloseAnnot(a);
+                    // 실패한 주석은 빈 채로 남지 않게 뺀다 — 새 주석은 맨 뒤에 붙는다.
+                    if (a != IntPtr.Zero && !added) Pdfium.FPDFPage_RemoveAnnot(page, Pdfium.FPDFPage_GetAnnotCount(page) - 1);
                     Pdfium.FPDF_ClosePage(page);
                 }
             }

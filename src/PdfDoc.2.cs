@@ -17,7 +17,7 @@ namespace Pidief
         private IntPtr _access;            // 파일 접근자 구조체
         private Pdfium.GetBlockDelegate _reader;
         private readonly int _count;
-        private Size[] _sizes;
+        private (double W, double H)[] _sizes;   // WPF 형식 없이 — 엔진은 WPF 없이도 연다
         private long _textClock;
         private byte[] _buf = new byte[262144];
         private readonly Dictionary<int, TextPage> _text = new Dictionary<int, TextPage>();
@@ -44,14 +44,7 @@ namespace Pidief
 
         public static Task<PdfDoc> OpenAsync(string path, string password = null)
         {
-            return Task.Run(() =>
-            {
-                var doc = Open(path, password);
-                // Sizes are read once, inside the background task, so PageSize never touches
-                // PDFium afterwards.
-                doc.LoadSizes();
-                return doc;
-            });
+            return Task.Run(() => Open(path, password));
         }
 
         public static PdfDoc Open(string path, string password)
@@ -111,6 +104,8 @@ namespace Pidief
                 // it while PDFium still holds its function pointer.
                 holder = new PdfDoc(h, fs, access, reader);
                 holder.FilePath = System.IO.Path.GetFullPath(path);
+                // Sizes are read once, here, so PageSize never touches PDFium afterwards.
+                holder.LoadSizes();
                 return holder;
             }
         }
@@ -172,7 +167,7 @@ namespace Pidief
         {
             // A page whose size cannot be read, or whose width or height is zero or negative, gets
             // 595×842 pt so the layout never has an empty page.
-            var sizes = new Size[_count];
+            var sizes = new (double W, double H)[_count];
             lock (Pdfium.Lock)
             {
                 for (int i = 0; i < _count; i++)
@@ -180,9 +175,9 @@ namespace Pidief
                     double w, h;
                     if (Pdfium.FPDF_GetPageSizeByIndex(_doc, i, out w, out h) != 0 &&
                         w > 0 && h > 0)
-                        sizes[i] = new Size(w, h);
+                        sizes[i] = (w, h);
                     else
-                        sizes[i] = new Size(595, 842);   // 읽지 못한 쪽은 A4로
+                        sizes[i] = (595, 842);   // 읽지 못한 쪽은 A4로
                 }
             }
             // The array is assigned only once it is full, so PageSize sees either null (and falls
@@ -193,7 +188,7 @@ namespace Pidief
         public Size PageSize(int index)
         {
             if (_sizes == null || index < 0 || index >= _sizes.Length) return new Size(595, 842);
-            return _sizes[index];
+            return new Size(_sizes[index].W, _sizes[index].H);
         }
 
         // -------------------------------------------------- 그리기
