@@ -810,9 +810,9 @@ namespace Pidief
             int c = MessageDialog.Choose(this, "판서 · 주석을 저장할까요?",
                 "저장하지 않은 판서 · 주석이 있습니다.\n저장하지 않고 " + action + " 사라집니다.", "저장하기", "저장 안 함", "취소");
             if (c == 2) return false;
-            // "Don't save" drops the undo history. The marks already in the open document are
-            // discarded when it is replaced.
-            if (c == 1) { ResetMarks(); return true; }
+            // "Don't save" keeps the undo history: ShowSource resets it once another document
+            // really replaces this one, so a failed or cancelled open leaves the marks tracked.
+            if (c == 1) return true;
             return await SaveMarks();
         }
 

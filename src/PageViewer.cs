@@ -1125,9 +1125,9 @@ namespace Pidief
                 if (t != null && t.Value >= 0 && t.Value < PageCount)
                 {
                     int px = ThumbPixelWidth != null ? ThumbPixelWidth(t.Value) : 200;
-                    // Thumb jobs carry no version, so a thumbnail is never discarded by a page
-                    // refresh.
-                    return new Job { Page = t.Value, Px = px, Rot = _rot, Thumb = true };
+                    // Thumb jobs carry the page version too, so Pump can drop a thumbnail whose
+                    // page was refreshed while it rendered.
+                    return new Job { Page = t.Value, Px = px, Rot = _rot, Ver = PageVersion(t.Value), Thumb = true };
                 }
             }
             return null;
@@ -1162,10 +1162,11 @@ namespace Pidief
                     // Rendering may reveal a page size different from the one read at open; only a
                     // successful render is checked, so a failed page keeps its old size.
                     if (bmp != null) CheckLearnedSize(job.Page);
-                    // Thumbnails bypass the cache, the failed set and versioning, and a null
-                    // bitmap is handed on as is, so a failed thumbnail does not stop the main view
-                    // from retrying that page.
-                    if (job.Thumb) { if (ThumbRendered != null) ThumbRendered(job.Page, bmp, job.Rot); continue; }
+                    // Thumbnails bypass the cache and the failed set, and a null bitmap is handed
+                    // on as is, so a failed thumbnail does not stop the main view from retrying
+                    // that page. One whose page was refreshed meanwhile is dropped: its ThumbRot
+                    // stays -1 and it is drawn again.
+                    if (job.Thumb) { if (ThumbRendered != null && job.Ver == PageVersion(job.Page)) ThumbRendered(job.Page, bmp, job.Rot); continue; }
                     // A page that threw or returned null is never picked again for the main view
                     // until RefreshPage clears it, which keeps a broken page from spinning the
                     // loop forever.
