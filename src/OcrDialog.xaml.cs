@@ -170,9 +170,10 @@ namespace Pidief
                 // _working is cleared before LoadLangs so that its UpdateUi enables the controls
                 // again. The finally block clears it again on every path.
                 _working = false;
-                // After a successful install, null lets Korean or the first language be picked
+                int before = _langs.Count;
+                // After a successful install, Korean (or else the first language) is picked
                 // again. If nothing was installed, the user's current selection is kept.
-                LoadLangs(done.Count > 0 ? null : SelectedTag());
+                LoadLangs(done.Count > 0 ? "ko-KR" : SelectedTag());
 
                 if (failed.Length == 0)
                 {
@@ -187,8 +188,8 @@ namespace Pidief
                         "(학교 PC는 업데이트 서버를 따로 쓰면 설치가 안 될 수 있습니다)");
                 }
                 // Windows may report an install as successful before the language shows in the
-                // list. This case only arises when the list is still empty.
-                if (done.Count > 0 && _langs.Count == 0)
+                // list, so fewer languages are listed than before plus those just installed.
+                if (done.Count > 0 && _langs.Count < before + done.Count)
                     MessageDialog.Show(this, "설치했지만 아직 목록에 없습니다",
                         "Windows가 새 언어를 알아채는 데 시간이 걸리는 것 같습니다. pidief를 다시 켜 주세요.");
             }
