@@ -586,9 +586,10 @@ namespace Pidief
                     BitmapSource bmp = null;
                     try { bmp = await Task.Run(() => doc.Render(src, px, rot, false)); } catch { }
                     // If Begin, End or Ctrl+wheel ran while this page rendered, _gen changed and
-                    // the bitmap belongs to a closed document or an old cell size; return without
-                    // touching tiles. The finally block still clears _pumping.
-                    if (gen != _gen) return;
+                    // the bitmap belongs to a closed document or an old cell size; it is dropped
+                    // without touching tiles, and the loop picks its next page from the new state
+                    // (a Pump posted meanwhile returned at once, since this one was running).
+                    if (gen != _gen) continue;
                     if (bmp != null) _thumbs[key] = bmp;
                     // Every tile with the same key gets the bitmap, so a page that appears twice
                     // renders once. A failed render stores a null Thumb but still sets ThumbKey,
@@ -618,7 +619,8 @@ namespace Pidief
             if (Math.Abs(nb - _box) < 0.5) return;
             _box = nb;
             // Cached bitmaps were made for the old size, so the cache is cleared and every tile's
-            // key is reset to force a re-render.
+            // key is reset to force a re-render; a render still running at the old size is dropped.
+            _gen++;
             _thumbs.Clear();
             foreach (EditTile t in _tiles) t.ThumbKey = -1;
             Refresh();
@@ -630,9 +632,9 @@ namespace Pidief
         // ============================================================
         private void SaveUndo()
         {
-            // A snapshot stores only (DocIndex, Src, Rot) per tile. Keep and KeepMerge flags and
-            // selection are not part of it, so Undo rebuilds tiles with those reset.
-            _undo.Push(_tiles.Select(t => new[] { t.DocIndex, t.Src, t.Rot }).ToList());
+            // A snapshot stores (DocIndex, Src, Rot, Keep, KeepMerge) per tile. Selection is not
+            // part of it, so Undo rebuilds tiles unselected.
+            _undo.Push(_tiles.Select(t => new[] { t.DocIndex, t.Src, t.Rot, t.Keep ? 1 : 0, t.KeepMerge ? 1 : 0 }).ToList());
             _dirty = true;
         }
 
@@ -643,12 +645,19 @@ namespace Pidief
             if (_undo.Count == 0) return;
             List<int[]> snap = _undo.Pop();
             _tiles.Clear();
-            foreach (int[] s in snap) _tiles.Add(NewTile(s[0], s[1], s[2]));
+            foreach (int[] s in snap)
+            {
+                EditTile t = NewTile(s[0], s[1], s[2]);
+                t.KeepMerge = s[4] != 0;
+                _tiles.Add(t);
+                t.Keep = s[3] != 0;
+            }
             _anchor = -1;
-            // With the undo stack emptied, the edit counts as clean only if no extra documents are
-            // still loaded; added PDFs stay in _docs even after undo removes their pages, so the
-            // state is left dirty when _docs holds more than the owned base.
-            if (_undo.Count == 0) _dirty = _docs.Count > (_ownsFirst ? 0 : 1);
+            // While steps remain, the edit matches neither the original nor a saved file, so it
+            // stays unsaved. With the undo stack emptied, the edit counts as clean only if no extra
+            // documents are still loaded; added PDFs stay in _docs even after undo removes their
+            // pages, so the state is left dirty when _docs holds more than the owned base.
+            _dirty = _undo.Count > 0 || _docs.Count > (_ownsFirst ? 0 : 1);
             Refresh();
             Dispatcher.BeginInvoke(new Action(Pump), DispatcherPriority.Background);
             Say("되돌렸습니다", "StIdle");
@@ -1609,8 +1618,9 @@ namespace Pidief
             }
 
             if (!await RunSave(jobs)) return;
-            // The edit is marked clean after the split save, just as after a single save.
-            _dirty = false;
+            // The edit is marked clean after the split save only when every output page went into
+            // some file; pages left outside the ranges keep it unsaved.
+            if (groups.SelectMany(g => g).Distinct().Count() == all.Count) _dirty = false;
             // 나눠 저장은 여러 파일을 만들므로, 파일을 여는 대신 폴더를 연다.
             if (MessageDialog.Ask(owner, "저장했습니다",
                 "PDF " + jobs.Count + "개를 저장했습니다.\n" + Path.GetFileName(jobs[0].Key) + " … " + Path.GetFileName(jobs[jobs.Count - 1].Key)
