@@ -88,11 +88,13 @@ namespace Pidief
         private static BitmapSource Load(string path)
         {
             BitmapFrame frame;
-            using (var fs = File.OpenRead(path))
-                frame = BitmapDecoder.Create(fs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
             int o;
-            try { o = Convert.ToInt32((frame.Metadata as BitmapMetadata)?.GetQuery("/app1/ifd/{ushort=274}") ?? 1); }
-            catch { o = 1; }   // 방향 정보가 없는 형식
+            using (var fs = File.OpenRead(path))
+            {
+                frame = BitmapDecoder.Create(fs, BitmapCreateOptions.None, BitmapCacheOption.OnLoad).Frames[0];
+                try { o = Convert.ToInt32((frame.Metadata as BitmapMetadata)?.GetQuery("/app1/ifd/{ushort=274}") ?? 1); }
+                catch { o = 1; }   // 방향 정보가 없는 형식
+            }
             // Values 2, 4, 5 and 7 are mirrored; 3 and 4 turn half way, 6 and 7 a quarter right,
             // 5 and 8 a quarter left.
             var t = new TransformGroup();
