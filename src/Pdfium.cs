@@ -105,9 +105,9 @@ namespace Pidief
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         public static extern uint FPDF_GetLastError();
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr FPDF_LoadCustomDocument(IntPtr fileAccess, [MarshalAs(UnmanagedType.LPStr)] string password);
+        public static extern IntPtr FPDF_LoadCustomDocument(IntPtr fileAccess, [MarshalAs(UnmanagedType.LPUTF8Str)] string password);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
-        public static extern IntPtr FPDF_LoadMemDocument64(IntPtr data, UIntPtr size, [MarshalAs(UnmanagedType.LPStr)] string password);
+        public static extern IntPtr FPDF_LoadMemDocument64(IntPtr data, UIntPtr size, [MarshalAs(UnmanagedType.LPUTF8Str)] string password);
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr FPDF_CreateNewDocument();
         [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
