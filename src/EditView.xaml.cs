@@ -876,6 +876,9 @@ namespace Pidief
                     _docNames.Add(name);
                     _docDirs.Add(dir);
                     int di = _docs.Count - 1;
+                    // Pages may have been taken out while this file opened, so the insert point
+                    // is kept inside the list.
+                    at = Math.Min(at, _tiles.Count);
                     for (int i = 0; i < doc.PageCount; i++) _tiles.Insert(at++, NewTile(di, i, 0));
                     added += doc.PageCount;
                     // The password is cleared so the next file does not try this one first.

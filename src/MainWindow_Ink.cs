@@ -630,6 +630,9 @@ namespace Pidief
         private void EraseAt(Point inView)
         {
             var doc = Pdf; if (doc == null) return;
+            // A stroke still being added lands after this erase, so the erase waits for it and
+            // the undo steps keep their order.
+            if (!_inkQueue.IsCompleted) { _inkQueue.ContinueWith(delegate { Dispatcher.BeginInvoke(new Action(delegate { EraseAt(inView); })); }, TaskScheduler.Default); return; }
             Point inner;
             int page = _viewer.ViewToPage(inView, out inner);
             if (page < 0) return;
@@ -654,6 +657,8 @@ namespace Pidief
         {
             var doc = Pdf;
             if (doc == null || _inkUndo.Count == 0) return;
+            // 아직 붙는 중인 획이 있으면 그 뒤에 되돌립니다 — 먼저 되돌리면 그 앞의 표시가 지워집니다
+            if (!_inkQueue.IsCompleted) { _inkQueue.ContinueWith(delegate { Dispatcher.BeginInvoke(new Action(UndoMark)); }, TaskScheduler.Default); return; }
             var a = _inkUndo[_inkUndo.Count - 1];
             _inkUndo.RemoveAt(_inkUndo.Count - 1);
             // Keeps the session start from pointing past the end after undoing entries that
@@ -738,6 +743,8 @@ namespace Pidief
             string opened = dest;
             try
             {
+                // Strokes still queued go into the document (and onto undo) before it is copied.
+                await _inkQueue.ContinueWith(delegate { }, TaskScheduler.Default);
                 await Task.Run(delegate { doc.SaveCopy(temp); });
                 if (toOriginal)
                 {

@@ -55,8 +55,8 @@ namespace Pidief
                 int v = pct;
                 // Custom zoom is a fraction: 1.25 × 100 = 125. A tolerance of 0.5 percent marks
                 // the current preset.
-                AddMenu(menu, v + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * ThumbBox - v) < 0.5,
-                        delegate { _viewer.SetZoom(v / ThumbBox); });
+                AddMenu(menu, v + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * 100 - v) < 0.5,
+                        delegate { _viewer.SetZoom(v / 100.0); });
             }
             menu.PlacementTarget = BtnZoom;
             menu.Placement = System.Windows.Controls.Primitives.PlacementMode.Bottom;

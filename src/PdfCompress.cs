@@ -65,6 +65,7 @@ namespace Pidief
                                 {
                                     dirty = true; r.Images++;
                                 }
+                                else r.Skipped++;
                             }
                         }
                         // Pages are regenerated only when an image was replaced, leaving untouched

@@ -218,7 +218,7 @@ namespace Pidief
             string dll    = Path.Combine(dir, DllName);
             string newDll = Path.Combine(dir, "pdfium.new.dll");
             string oldDll = Path.Combine(dir, "pdfium.old.dll");
-            bool dllSwapped = false;
+            bool dllSwapped = false, exeSwapped = false;
 
             try
             {
@@ -258,6 +258,7 @@ namespace Pidief
                 try
                 {
                     File.Move(newFile, exe);
+                    exeSwapped = true;
                 }
                 catch
                 {
@@ -298,6 +299,11 @@ namespace Pidief
                     catch
                     {
                     }
+                }
+                // 새 판을 이미 끼웠으면 옛 판을 제 이름으로 되돌린다
+                if (exeSwapped)
+                {
+                    try { TryDelete(exe); File.Move(oldFile, exe); } catch { }
                 }
 
                 if (MessageDialog.Ask(owner, "업데이트하지 못했습니다",
