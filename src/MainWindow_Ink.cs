@@ -681,8 +681,8 @@ namespace Pidief
             if (doc == null || !_viewer.HasSelection) return;
             // Subtypes are PDF annotation numbers: 9 highlight, 10 underline, 12 strikeout (the
             // else branch).
-            Color c = subtype == 10 ? Color.FromArgb(0xFF, 0x1E, 0x63, 0xE6)
-                    : subtype == 9  ? Color.FromArgb(0xFF, 0xFF, 0xE1, 0x4D)   // 노랑
+            Color c = subtype == Pdfium.FPDF_ANNOT_UNDERLINE ? Color.FromArgb(0xFF, 0x1E, 0x63, 0xE6)
+                    : subtype == Pdfium.FPDF_ANNOT_HIGHLIGHT ? Color.FromArgb(0xFF, 0xFF, 0xE1, 0x4D)   // 노랑
                     :                 Color.FromArgb(0xFF, 0xD9, 0x2D, 0x20);
             int n = 0;
             // Each segment is {page, start, end}. One mark is made per page segment, each with its
@@ -699,7 +699,7 @@ namespace Pidief
                 n++;
             }
             _viewer.ClearSelection();
-            string what = subtype == 10 ? "밑줄을 그었습니다" : subtype == 9 ? "형광펜을 칠했습니다" : "취소선을 그었습니다";
+            string what = subtype == Pdfium.FPDF_ANNOT_UNDERLINE ? "밑줄을 그었습니다" : subtype == Pdfium.FPDF_ANNOT_HIGHLIGHT ? "형광펜을 칠했습니다" : "취소선을 그었습니다";
             SetStatus(n > 0 ? what + " · 저장하려면 Ctrl+S" : "표시하지 못했습니다", n > 0 ? "StWarn" : "StErr");
         }
 

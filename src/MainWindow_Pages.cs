@@ -387,9 +387,9 @@ namespace Pidief
             page.Click += delegate { _viewer.SelectPage(menuPage); };
             var all = new MenuItem { Header = "모든 쪽 글자 고르기", InputGestureText = "Ctrl+A" };
             all.Click += delegate { _viewer.SelectAll(); };
-            var hl = new MenuItem { Header = "형광펜 칠하기" }; hl.Click += delegate { MarkSelection(9); };
-            var ul = new MenuItem { Header = "밑줄 긋기" };    ul.Click += delegate { MarkSelection(10); };
-            var so = new MenuItem { Header = "취소선 긋기" };  so.Click += delegate { MarkSelection(12); };
+            var hl = new MenuItem { Header = "형광펜 칠하기" }; hl.Click += delegate { MarkSelection(Pdfium.FPDF_ANNOT_HIGHLIGHT); };
+            var ul = new MenuItem { Header = "밑줄 긋기" };    ul.Click += delegate { MarkSelection(Pdfium.FPDF_ANNOT_UNDERLINE); };
+            var so = new MenuItem { Header = "취소선 긋기" };  so.Click += delegate { MarkSelection(Pdfium.FPDF_ANNOT_STRIKEOUT); };
             var pen = new MenuItem { Header = "판서하기", InputGestureText = "Ctrl+D" }; pen.Click += delegate { StartInk(); };
             Point menuAt = new Point();
             var memo = new MenuItem { Header = "여기에 메모 붙이기" }; memo.Click += delegate { MemoHere(menuAt); };
