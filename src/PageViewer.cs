@@ -516,7 +516,7 @@ namespace Pidief
                 // doesn't set the zoom for the whole document.
                 z = vw / CommonWidth();
             }
-            return Math.Max(MinZoom, Math.Min(8.0, z));
+            return Math.Max(MinZoom, Math.Min(MaxZoom, z));
         }
 
         private double _commonW = -1;
@@ -563,7 +563,7 @@ namespace Pidief
             if (dir > 0)
             {
                 foreach (double st in Steps) if (st > z + 0.005) return st;
-                return 8.0;
+                return MaxZoom;
             }
             for (int i = Steps.Length - 1; i >= 0; i--)
                 if (Steps[i] < z - 0.005) return Steps[i];
