@@ -803,7 +803,7 @@ namespace Pidief
                                     && File.Exists(f)).ToArray();
         }
 
-        internal async void AddFiles(System.Collections.Generic.IEnumerable<string> files, int insertAt)
+        internal async void AddFiles(IEnumerable<string> files, int insertAt)
         {
             if (_saving) return;
             Window owner = Window.GetWindow(this);
@@ -812,7 +812,7 @@ namespace Pidief
             insertAt = Math.Max(0, Math.Min(_tiles.Count, insertAt));
             int added = 0, at = insertAt;
             // 잇달아 고른 그림 여러 장은 한 묶음으로 모아 PDF 하나로 만든다.
-            var plan = new System.Collections.Generic.List<System.Collections.Generic.List<string>>();
+            var plan = new List<List<string>>();
             foreach (string f in files)
             {
                 // Only consecutive images join a group. A PDF between two images starts a new
@@ -820,9 +820,9 @@ namespace Pidief
                 // selection order.
                 if (ImagePdf.IsImage(f) && plan.Count > 0 && ImagePdf.IsImage(plan[plan.Count - 1][0]))
                     plan[plan.Count - 1].Add(f);
-                else plan.Add(new System.Collections.Generic.List<string> { f });
+                else plan.Add(new List<string> { f });
             }
-            foreach (System.Collections.Generic.List<string> group in plan)
+            foreach (List<string> group in plan)
             {
                 string f = group[0];
                 string name = Path.GetFileNameWithoutExtension(f);
@@ -836,11 +836,10 @@ namespace Pidief
                     try
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(tmp));
-                        System.Collections.Generic.List<string> imgs = group;
                         Say("그림을 PDF로 만드는 중...", "StWarn");
-                        System.Action<int, int> prog = (d, t) =>
+                        Action<int, int> prog = (d, t) =>
                             Dispatcher.BeginInvoke(new Action(() => Say("그림을 PDF로 만드는 중... " + d + " / " + t, "StWarn")));
-                        await Task.Run(() => ImagePdf.Make(imgs, tmp, prog));
+                        await Task.Run(() => ImagePdf.Make(group, tmp, prog));
                         _tempFiles.Add(tmp);
                         doc = await PdfDoc.OpenAsync(tmp, null);
                         if (group.Count > 1) name = "그림 " + group.Count + "장";
@@ -1350,7 +1349,7 @@ namespace Pidief
                 MessageDialog.Show(owner, "원본에는 저장할 수 없습니다", "지금 편집에 쓰고 있는 PDF와 같은 이름입니다.\n다른 이름으로 저장해 주세요. (원본은 바꾸지 않습니다)");
                 return false;
             }
-            if (!await RunSave(new[] { new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<OutPage>>(dest, pages) })) return false;
+            if (!await RunSave(new[] { new KeyValuePair<string, List<OutPage>>(dest, pages) })) return false;
             if (markClean) _dirty = false;
             if (askOpen)
             {
@@ -1543,7 +1542,7 @@ namespace Pidief
         private bool IsOpenSource(string path)
             => _docs.Any(d => string.Equals(d.FilePath, path, StringComparison.OrdinalIgnoreCase));
 
-        private async Task<bool> RunSave(System.Collections.Generic.IList<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<OutPage>>> jobs)
+        private async Task<bool> RunSave(IList<KeyValuePair<string, List<OutPage>>> jobs)
         {
             Window owner = Window.GetWindow(this);
             _saving = true;
@@ -1598,14 +1597,14 @@ namespace Pidief
             string folder = Path.GetDirectoryName(Path.GetFullPath(dlg.FileName));
             string baseName = Path.GetFileNameWithoutExtension(dlg.FileName);
 
-            var jobs = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<OutPage>>>();
+            var jobs = new List<KeyValuePair<string, List<OutPage>>>();
             for (int k = 0; k < groups.Count; k++)
             {
                 // Each group k is saved as baseName_(k+1). The indices in groups point into the
                 // full output list, so a page may appear in several files or in none, depending on
                 // the dialog.
                 string dest = Path.Combine(folder, baseName + "_" + (k + 1) + ".pdf");
-                jobs.Add(new System.Collections.Generic.KeyValuePair<string, System.Collections.Generic.List<OutPage>>(dest, groups[k].Select(i => all[i]).ToList()));
+                jobs.Add(new KeyValuePair<string, List<OutPage>>(dest, groups[k].Select(i => all[i]).ToList()));
             }
             if (jobs.Any(j => IsOpenSource(j.Key)))
             {

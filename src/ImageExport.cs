@@ -213,9 +213,9 @@ namespace Pidief
                 Data = (Geometry)FindResource("GeoChevronRight"),
                 Stroke = (Brush)FindResource("Accent"),
                 StrokeThickness = 2.4,
-                StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
-                StrokeEndLineCap = System.Windows.Media.PenLineCap.Round,
-                StrokeLineJoin = System.Windows.Media.PenLineJoin.Round
+                StrokeStartLineCap = PenLineCap.Round,
+                StrokeEndLineCap = PenLineCap.Round,
+                StrokeLineJoin = PenLineJoin.Round
             });
             vb.Child = cv;
             grid.Children.Add(vb);
@@ -239,7 +239,7 @@ namespace Pidief
                 Style = (Style)FindResource("SecondaryButton"),
                 Height = 36,
                 FontSize = 13,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
+                HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0, 8, 0, 0)
             };
             // A locally set Template takes precedence over any template from the SecondaryButton
@@ -257,8 +257,8 @@ namespace Pidief
             border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Button.BackgroundProperty));
             border.SetValue(Border.PaddingProperty, new Thickness(14, 0, 14, 0));
             FrameworkElementFactory content = new FrameworkElementFactory(typeof(ContentPresenter));
-            content.SetValue(VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
-            content.SetValue(HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            content.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+            content.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
             border.AppendChild(content);
             t.VisualTree = border;
             // Disabled buttons fade to 0.45 opacity, because this template has no other disabled
@@ -287,10 +287,10 @@ namespace Pidief
         /// <summary>파란 세로막대가 앞에 붙은 제목.</summary>
         private void Section(string title)
         {
-            StackPanel row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal,
+            StackPanel row = new StackPanel { Orientation = Orientation.Horizontal,
                 Margin = new Thickness(0, Body.Children.Count == 0 ? 0 : 18, 0, 8) };
             row.Children.Add(new Border { Width = 3, Height = 13, CornerRadius = new CornerRadius(2),
-                Background = (Brush)FindResource("Accent"), Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = System.Windows.VerticalAlignment.Center });
+                Background = (Brush)FindResource("Accent"), Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center });
             row.Children.Add(new TextBlock { Text = title, FontSize = 15, FontWeight = FontWeights.Bold, Foreground = (Brush)FindResource("Ink") });
             Body.Children.Add(row);
         }

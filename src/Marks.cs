@@ -93,7 +93,7 @@ namespace Pidief
             widthPts = w;
         }
 
-        public static MarkData InkFromNorm(PdfDoc doc, int pageIndex, System.Collections.Generic.IList<Point> pts, double widthNorm, System.Windows.Media.Color c)
+        public static MarkData InkFromNorm(PdfDoc doc, int pageIndex, System.Collections.Generic.IList<Point> pts, double widthNorm, Color c)
         {
             lock (Pdfium.Lock)
             {
@@ -172,7 +172,7 @@ namespace Pidief
             };
         }
 
-        public static MarkData TextMark(int pageIndex, int subtype, System.Collections.Generic.IList<double[]> rects, System.Windows.Media.Color c)
+        public static MarkData TextMark(int pageIndex, int subtype, System.Collections.Generic.IList<double[]> rects, Color c)
         {
             var m = new MarkData
             {
@@ -502,9 +502,9 @@ namespace Pidief
         /// </summary>
         const double PxPerPt = 3;
 
-        public static readonly System.Windows.Media.Color Paper = System.Windows.Media.Color.FromRgb(0xFF, 0xF3, 0xB0);
-        public static readonly System.Windows.Media.Color Edge = System.Windows.Media.Color.FromRgb(0xE2, 0xC8, 0x5A);
-        public static readonly System.Windows.Media.Color InkColor = System.Windows.Media.Color.FromRgb(0x22, 0x22, 0x22);
+        public static readonly Color Paper = Color.FromRgb(0xFF, 0xF3, 0xB0);
+        public static readonly Color Edge = Color.FromRgb(0xE2, 0xC8, 0x5A);
+        public static readonly Color InkColor = Color.FromRgb(0x22, 0x22, 0x22);
 
         // 폰트 결정 순서: App 리소스 "Pret" → 맑은 고딕
         public static FontFamily Font
@@ -520,7 +520,7 @@ namespace Pidief
         {
             var ft = new FormattedText(
                 string.IsNullOrEmpty(text) ? " " : text,
-                System.Globalization.CultureInfo.CurrentUICulture,
+                CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight,
                 new Typeface(Font, FontStyles.Normal, FontWeights.Medium, FontStretches.Normal),
                 FontPt * scale,

@@ -103,7 +103,7 @@ namespace Pidief
                 // The reader delegate is stored in a field so the garbage collector cannot collect
                 // it while PDFium still holds its function pointer.
                 holder = new PdfDoc(h, fs, access, reader);
-                holder.FilePath = System.IO.Path.GetFullPath(path);
+                holder.FilePath = Path.GetFullPath(path);
                 // Sizes are read once, here, so PageSize never touches PDFium afterwards.
                 holder.LoadSizes();
                 return holder;
@@ -492,9 +492,9 @@ namespace Pidief
         /// <summary>
         /// 글자 구간의 사각형들(쪽의 pt 좌표 — 왼쪽, 위, 오른쪽, 아래 순).
         /// </summary>
-        public System.Collections.Generic.List<double[]> RangePageRects(int page, int start, int count)
+        public List<double[]> RangePageRects(int page, int start, int count)
         {
-            var rects = new System.Collections.Generic.List<double[]>();
+            var rects = new List<double[]>();
             lock (Pdfium.Lock)
             {
                 TextPage tp = GetTextPage(page);

@@ -38,7 +38,7 @@ public partial class SplitFilesDialog : Window
     }
 
     // 범위 칸을 누르면 그쪽을 고른 꼴로 — 곧장 쓸 수 있게.
-    private void OnRangeFocus(object sender, System.Windows.Input.KeyboardFocusChangedEventArgs e)
+    private void OnRangeFocus(object sender, KeyboardFocusChangedEventArgs e)
         => RbRange.IsChecked = true;
 
     private void OnChanged(object sender, RoutedEventArgs e)
