@@ -214,10 +214,10 @@ namespace Pidief
             IntPtr a = Handle(o.Doc), b = Handle(o.Doc2);
 
             double wa, ha, wb, hb;
-            int ra, rb;
-            float la, ba, ra_, ta, lb, bb, rb_, tb;
-            Measure(a, o.Src, o.Rot, out wa, out ha, out ra, out la, out ba, out ra_, out ta);
-            Measure(b, o.Src2, o.Rot2, out wb, out hb, out rb, out lb, out bb, out rb_, out tb);
+            int rotA, rotB;
+            float la, ba, ra, ta, lb, bb, rb, tb;
+            Measure(a, o.Src, o.Rot, out wa, out ha, out rotA, out la, out ba, out ra, out ta);
+            Measure(b, o.Src2, o.Rot2, out wb, out hb, out rotB, out lb, out bb, out rb, out tb);
 
             double w, h, ax, ay, bx, by;
             // Side by side: the sheet is as wide as both pages together and as tall as the taller
@@ -244,8 +244,8 @@ namespace Pidief
             if (page == IntPtr.Zero) throw new InvalidOperationException("합친 쪽을 만들지 못했습니다.");
             try
             {
-                Place(dest, a, page, o.Src, ra, la, ba, ra_ - la, ta - ba, ax, ay);
-                Place(dest, b, page, o.Src2, rb, lb, bb, rb_ - lb, tb - bb, bx, by);
+                Place(dest, a, page, o.Src, rotA, la, ba, ra - la, ta - ba, ax, ay);
+                Place(dest, b, page, o.Src2, rotB, lb, bb, rb - lb, tb - bb, bx, by);
                 // Inserted objects only reach the saved file once content is generated. Without
                 // this call, the sheet would save blank.
                 if (Pdfium.FPDFPage_GenerateContent(page) == 0)

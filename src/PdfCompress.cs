@@ -99,16 +99,16 @@ namespace Pidief
 
                 float l, b, r, t;
                 if (Pdfium.FPDFPageObj_GetBounds(img, out l, out b, out r, out t) == 0) return null;
-                double shownIn = Math.Max(0.01, (r - l) / 72.0), shownCm = Math.Max(0.01, (t - b) / 72.0);
+                double shownW = Math.Max(0.01, (r - l) / 72.0), shownH = Math.Max(0.01, (t - b) / 72.0);
                 // Effective resolution is pixels per displayed inch (72 points per inch). A
                 // 3000-pixel image drawn 360 pt wide is about 600 dpi. With a target of 150 dpi,
                 // 600 > 187.5, so the image is scaled by 0.25.
-                double native = Math.Max(uw / shownIn, uh / shownCm);
-                bool jpx = filters.Contains("DCT");
+                double native = Math.Max(uw / shownW, uh / shownH);
+                bool jpeg = filters.Contains("DCT");
                 // 표시 크기에 비해 해상도가 목표 DPI보다 충분히 높으면 줄입니다.
-                bool upscale = native > dpi * 1.25;
+                bool downscale = native > dpi * 1.25;
                 // 250000 pixels is about 500×500.
-                if (!upscale && (jpx || (long)uw * uh < 250000)) return null; // 줄이지 않을 때는 이미 JPEG이거나 작은 그림에 손대지 않습니다
+                if (!downscale && (jpeg || (long)uw * uh < 250000)) return null; // 줄이지 않을 때는 이미 JPEG이거나 작은 그림에 손대지 않습니다
 
                 // 분리형 알파(SMask)가 있는 쪽은 건드리지 않습니다.
                 if (HasMask(doc, page, img)) return null;
@@ -130,7 +130,7 @@ namespace Pidief
                 finally { Pdfium.FPDFBitmap_Destroy(hbmp); }
                 // Scale is below 1 whenever resizing is chosen, because native is more than 1.25 ×
                 // dpi.
-                scale = upscale ? (dpi / native) : 1.0;
+                scale = downscale ? (dpi / native) : 1.0;
             }
             // 픽셀 인코딩과 배율 조정은 원본 크기에 비례해 오래 걸립니다. 그동안 PDFium 잠금은 놓아
             // 준비 중인 화면과 썸네일이 사진 처리에 막혀 멈춘 것처럼 보이지 않게 합니다.
