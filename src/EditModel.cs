@@ -171,17 +171,13 @@ namespace Pidief
     // A·B는 그 두 칸이고, 순서는 Reverse로만 바꾼다(바꿔 끼우는 대신).
     public sealed class PairTile : Notifier
     {
-        public EditTile A {
-            get; set; }
-        public EditTile B {
-            get; set; }
+        public EditTile A { get; set; }
+        public EditTile B { get; set; }
         /// <summary>
         /// This is not a notifying property. After changing Reverse or A or B, call ThumbsChanged
         /// so the bound thumbnails update.
         /// </summary>
-        public bool Reverse
-        {
-            get; set; }
+        public bool Reverse { get; set; }
 
         // Reverse를 적용한 실제 순서.
         public EditTile First

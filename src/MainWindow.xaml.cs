@@ -74,8 +74,7 @@ namespace Pidief
         #region 썸네일
 
         /// <summary>
-        /// Thumbnail box size in DIPs. ThumbPx multiplies it by the monitor scale. The zoom menu
-        /// also uses it as the divisor for percent, e.g. 150 / 100 = 1.5.
+        /// Thumbnail box size in DIPs. ThumbPx multiplies it by the monitor scale.
         /// </summary>
         private const double ThumbBox = 100;           // 보이는 크기 (DIP — HiDPI에서도 이 값입니다)
         private readonly ObservableCollection<PageItem> _pages = new ObservableCollection<PageItem>();
@@ -107,7 +106,7 @@ namespace Pidief
         private bool _panMoved;
 
         #endregion
-        #region 검색 __
+        #region 검색
 
         /// <summary>
         /// Kept sorted by page even though pages are searched starting from the current page,

@@ -297,7 +297,7 @@ namespace Pidief
                 // arrives, the live WPF stroke stays on screen so the line never blinks out.
                 pending.Value[1] = _viewer.PageVersion(page);          // 이 그림이 오면 그으며 쓰던 표시 상자를 거둡니다
                 RefreshThumb(page);
-                }), new object[0]);
+                }));
             }, TaskScheduler.Default);
         }
 
@@ -548,7 +548,7 @@ namespace Pidief
             OpenMemo(inView);
         }
 
-        #region 빈손 쥐고 끌기 __
+        #region 빈손 쥐고 끌기
 
         private void OnPanDown(object sender, MouseButtonEventArgs e)
         {
@@ -833,12 +833,12 @@ namespace Pidief
             e.Handled = true;
             // Re-raised on ViewScroll in the preview phase first, so the Ctrl+wheel zoom in
             // OnViewWheel still applies.
-            var fwd1 = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.PreviewMouseWheelEvent, Source = ViewScroll };
-            ViewScroll.RaiseEvent(fwd1);
+            var preview = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.PreviewMouseWheelEvent, Source = ViewScroll };
+            ViewScroll.RaiseEvent(preview);
             // Without this the wheel would both zoom and scroll.
-            if (fwd1.Handled) return;   // 미리 보기 단계에서 받았으면 끝
-            var fwd2 = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = ViewScroll };
-            ViewScroll.RaiseEvent(fwd2);
+            if (preview.Handled) return;   // 미리 보기 단계에서 받았으면 끝
+            var wheel = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta) { RoutedEvent = UIElement.MouseWheelEvent, Source = ViewScroll };
+            ViewScroll.RaiseEvent(wheel);
         }
 
         private void OnFullScreen(object sender, RoutedEventArgs e) { SetFullScreen(!_full); }

@@ -50,9 +50,8 @@ namespace Pidief
             AddMenu(menu, "폭 맞춤  (Ctrl+0)", _viewer.Mode == ZoomMode.FitWidth, delegate { _viewer.Fit(ZoomMode.FitWidth); });
             AddMenu(menu, "쪽 맞춤",           _viewer.Mode == ZoomMode.FitPage,  delegate { _viewer.Fit(ZoomMode.FitPage); });
             menu.Items.Add(new Separator());
-            foreach (int pct in new[] { 50, 75, 100, 125, 150, 200, 300, 400 })
+            foreach (int v in new[] { 50, 75, 100, 125, 150, 200, 300, 400 })
             {
-                int v = pct;
                 // Custom zoom is a fraction: 1.25 × 100 = 125. A tolerance of 0.5 percent marks
                 // the current preset.
                 AddMenu(menu, v + "%", _viewer.Mode == ZoomMode.Custom && Math.Abs(_viewer.Zoom * 100 - v) < 0.5,
@@ -463,7 +462,7 @@ namespace Pidief
             OnViewerPage();
         }
 
-        #region ---------------------------------------------------------------
+        #region 바쁨 · 상태
 
         private void SetBusy(bool busy, string status)
         {

@@ -451,10 +451,10 @@ namespace Pidief
                     return -1;
                 // With nearest, the tolerance grows step by step (in page points) until some
                 // character is hit; without it, only a near hit at 3 pt counts.
-                double[] trys = nearest
+                double[] tolerances = nearest
                     ? new double[] { 3, 12, 40, 150, 2000 }
                     : new double[] { 3 };
-                foreach (double tol in trys)
+                foreach (double tol in tolerances)
                 {
                     int hit = Pdfium.FPDFText_GetCharIndexAtPos(tp.Text, px, py, tol, tol);
                     // The index is clamped to the last character so the caller can use it directly
