@@ -216,10 +216,10 @@ namespace Pidief
         {
             var mode = Current;
             bool merge = IsMerge;
-            bool F = FileView;
-            Tiles.Visibility = !merge && !F ? Visibility.Visible : Visibility.Collapsed;
+            bool files = FileView;
+            Tiles.Visibility = !merge && !files ? Visibility.Visible : Visibility.Collapsed;
             Pairs.Visibility = merge ? Visibility.Visible : Visibility.Collapsed;
-            Blocks.Visibility = F ? Visibility.Visible : Visibility.Collapsed;
+            Blocks.Visibility = files ? Visibility.Visible : Visibility.Collapsed;
             ViewSwitch.Visibility = mode == Mode.Organize ? Visibility.Visible : Visibility.Collapsed;
             OrganizeTools.Visibility = mode == Mode.Organize ? Visibility.Visible : Visibility.Collapsed;
             MergeTools.Visibility = merge ? Visibility.Visible : Visibility.Collapsed;
@@ -233,7 +233,7 @@ namespace Pidief
 
             ApplyBox();
             if (merge) BuildPairs(); else _pairs.Clear();
-            if (F) BuildBlocks(); else _blocks.Clear();
+            if (files) BuildBlocks(); else _blocks.Clear();
             UpdateButtons();
             UpdateHint();
         }
